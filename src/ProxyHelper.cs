@@ -26,7 +26,7 @@ namespace VdnTray
             var settings = configFile.GetSection(SectionName) as AppSettingsSection;
             var ConfiSections = settings.Settings;
             var dataProxyVal =
-             (from configElement in ConfiSections.Cast<string>()
+             (from configElement in ConfiSections.AllKeys
               where configElement == "ProxyRequired"
               select ConfiSections[configElement].Value).ToList();
 
