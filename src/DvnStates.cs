@@ -106,6 +106,7 @@ namespace VdnTray
                 mState = newState;
                 if (mState == DvnAppState.APP_STATE_EXPECT_RESTART)
                 {
+                    mTimeRestartExpected.Start();
                     mParent.OnPropertyChanged(new PropertyChangedEventArgs("AppState"));
                 }
                 else

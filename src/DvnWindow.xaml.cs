@@ -30,6 +30,7 @@ namespace VdnTray
 
             Title = OpenIDConfiguration.ProviderName + " Client";
             SystemEvents.SessionSwitch += new SessionSwitchEventHandler(OnSessionSwitch);
+            SystemEvents.PowerModeChanged += new PowerModeChangedEventHandler(OnPowerChange);
             rdoStatus.Click += new RoutedEventHandler(RdoStatus_Click);
             rdoServices.Click += new RoutedEventHandler(RdoServices_Click);
             rdoProxies.Click += new RoutedEventHandler(RdoProxies_Click);
@@ -543,6 +544,7 @@ namespace VdnTray
             }
             DvnState vs = (DvnState)Application.Current.FindResource("DvnStateData");
             vs.Tick();
+            CheckBaloonMessage();
         }
 
         private void TestButton_Click(object sender, RoutedEventArgs e)

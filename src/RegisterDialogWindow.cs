@@ -43,6 +43,7 @@ namespace VdnTray
             DvnState dvn = (DvnState)Application.Current.FindResource("DvnStateData");
             string key = GetKey();
             mProgress.Text = "Sending...";
+            mbPosted = true;
             dvn.StartRegistrationProcess(key, mPin.Text);
         }
 
@@ -68,8 +69,7 @@ namespace VdnTray
             DvnState dvn = (DvnState)Application.Current.FindResource("DvnStateData");
             switch (e.PropertyName) {
                 case "RegistrationInProgress":
-                    // mbPosted is never set in the shown code, so this branch does not update the
-                    // dialog.
+                    // only once this dialog has posted a registration
                     if (mbPosted) {
                         mProgress.Text = "InProgress...";
                         mResult.Text = dvn.RegistrationResponse;
