@@ -22,7 +22,7 @@ namespace DvnService
         private readonly JavaScriptSerializer mJson = new JavaScriptSerializer();
         private readonly ManualResetEvent mStop = new ManualResetEvent(false);
         private readonly DateTime mStarted = DateTime.Now;
-        private readonly StringBuilder mLog = new StringBuilder();
+        private readonly StringBuilder mLog = new StringBuilder();      // also the lock of its state
         private readonly string mUser;
         private readonly int mRestartSeconds;
         private readonly EventWaitHandle mEnableEvent;                  // null where it could not make the events
@@ -69,47 +69,68 @@ namespace DvnService
         }
 
         /// <summary>
-        /// Serves one exchange at a time until Dispose; a due upgrade stops it answering for the
-        /// restart time, then it answers with the new version.
+        /// Serves until Dispose, each exchange on its own thread while the next instance of the
+        /// pipe listens; a due upgrade stops it answering for the restart time, then it answers
+        /// with the new version.
         /// </summary>
         public void Run()
         {
             while (!mStop.WaitOne(0))
             {
-                if (mPendingUpgrade.Length > 0 && DateTime.Now >= mUpgradeAt)
+                if (UpgradeDue())
                 {
                     Log("restart to upgrade to " + mPendingUpgrade);
                     if (mStop.WaitOne(mRestartSeconds * 1000))
                     {
                         break;
                     }
-                    mVersion = mPendingUpgrade;
-                    mPendingUpgrade = "";
-                    mUpgradeAt = DateTime.MaxValue;
+                    lock (mLog)
+                    {
+                        mVersion = mPendingUpgrade;
+                        mPendingUpgrade = "";
+                        mUpgradeAt = DateTime.MaxValue;
+                    }
                 }
 
-                using (NamedPipeServerStream pipe = new NamedPipeServerStream(PIPE_NAME, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
+                NamedPipeServerStream pipe = new NamedPipeServerStream(PIPE_NAME, PipeDirection.InOut,
+                    NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                IAsyncResult accept = pipe.BeginWaitForConnection(null, null);
+                if (WaitHandle.WaitAny(new WaitHandle[] { accept.AsyncWaitHandle, mStop }) == 1)
                 {
-                    IAsyncResult accept = pipe.BeginWaitForConnection(null, null);
-                    if (WaitHandle.WaitAny(new WaitHandle[] { accept.AsyncWaitHandle, mStop }) == 1)
+                    pipe.Dispose();
+                    break;
+                }
+                new Thread(() => Serve(pipe, accept)) { IsBackground = true }.Start();
+            }
+        }
+
+        private bool UpgradeDue()
+        {
+            lock (mLog)
+            {
+                return mPendingUpgrade.Length > 0 && DateTime.Now >= mUpgradeAt;
+            }
+        }
+
+        // one request up to its '\0', one reply, then the pipe closes
+        private void Serve(NamedPipeServerStream pipe, IAsyncResult accept)
+        {
+            using (pipe)
+            {
+                try
+                {
+                    pipe.EndWaitForConnection(accept);
+                    List<byte> request = new List<byte>();
+                    for (int b = pipe.ReadByte(); b > 0; b = pipe.ReadByte())
                     {
-                        break;
+                        request.Add((byte)b);
                     }
-                    try
-                    {
-                        pipe.EndWaitForConnection(accept);
-                        List<byte> request = new List<byte>();
-                        for (int b = pipe.ReadByte(); b > 0; b = pipe.ReadByte())
-                        {
-                            request.Add((byte)b);
-                        }
-                        byte[] reply = Encoding.UTF8.GetBytes(Answer(Encoding.UTF8.GetString(request.ToArray())));
-                        pipe.Write(reply, 0, reply.Length);
-                        pipe.Flush();
-                    }
-                    catch (IOException)
-                    {                                                   // the tray gave up on this exchange
-                    }
+                    byte[] reply = Encoding.UTF8.GetBytes(Answer(Encoding.UTF8.GetString(request.ToArray())));
+                    pipe.Write(reply, 0, reply.Length);
+                    pipe.Flush();
+                }
+                catch (IOException)
+                {                                                       // the tray gave up on this exchange
                 }
             }
         }
@@ -123,8 +144,15 @@ namespace DvnService
             string command = space < 0 ? request : request.Substring(0, space);
             Dictionary<string, object> args = space < 0 ? new Dictionary<string, object>()
                 : mJson.Deserialize<Dictionary<string, object>>(request.Substring(space + 1));
-            Log(command);
+            lock (mLog)
+            {
+                Log(command);
+                return Answer(command, args);
+            }
+        }
 
+        private string Answer(string command, Dictionary<string, object> args)
+        {
             switch (command)
             {
                 case "status":
@@ -161,10 +189,7 @@ namespace DvnService
                     mCertificateRequests++;
                     return Reply("ok", "certificates requested");
                 case "slf":
-                    lock (mLog)
-                    {
-                        return mLog.ToString();
-                    }
+                    return mLog.ToString();
                 default:
                     return "error: unknown command " + command;
             }

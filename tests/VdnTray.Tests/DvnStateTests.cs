@@ -130,6 +130,41 @@ namespace VdnTray.Tests
         }
 
         [Fact]
+        public void AdvancedDataOnceItIsPulled()
+        {
+            StartService();
+            TickUntil(() => mDvn.CommStatus);
+            Assert.Empty(mDvn.NicList);
+
+            mDvn.PullAdvancedData = true;
+            TickUntil(() => mRaised.Contains("NicList") && mRaised.Contains("SummaryUpdate"));
+            Assert.NotEmpty(mDvn.NicList);
+            Assert.True(mDvn.NicRecv > 0);
+        }
+
+        [Fact]
+        public void LogoutSignsTheUserOut()
+        {
+            StartService();
+            TickUntil(() => mDvn.LoginPossible);
+
+            mDvn.StartLogoutProcess();
+            TickUntil(() => mDvn.LoginNeeded);
+            Assert.Contains("LoginState", mRaised);
+            Assert.Equal("[none]", mDvn.UserName);
+        }
+
+        [Fact]
+        public void ProxySettingsShowInTheStatus()
+        {
+            StartService();
+            TickUntil(() => mDvn.httpsProxyStatus == "HTTPS proxy not configured");
+
+            mDvn.SetProxyInfo(new ProxyData("", "", ""), new ProxyData("localhost:3128", "", ""));
+            TickUntil(() => mDvn.httpsProxyStatus == "HTTPS proxy unknown status");
+        }
+
+        [Fact]
         public void AnotherInstanceAsksForConfigOrSwitch()
         {
             VtcComms.SignalConfig();
