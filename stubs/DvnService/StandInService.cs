@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
-using System.Linq;
 using System.Net.NetworkInformation;
 using System.Text;
 using System.Threading;
@@ -26,6 +25,7 @@ namespace DvnService
         private readonly string mUser;
         private readonly int mRestartSeconds;
         private readonly EventWaitHandle mEnableEvent;                  // null where it could not make the events
+        private readonly EventWaitHandle mDisableEvent;                 // held so that the event lives as long as the service
 
         private string mPassword;
         private string mVersion;
@@ -46,13 +46,13 @@ namespace DvnService
             mPassword = password;
             try
             {
-                bool bCreated;
-                mEnableEvent = new EventWaitHandle(true, EventResetMode.ManualReset, @"Global\Vdn_En", out bCreated);
-                new EventWaitHandle(false, EventResetMode.ManualReset, @"Global\Vdn_Dis", out bCreated);
+                mEnableEvent = new EventWaitHandle(true, EventResetMode.ManualReset, @"Global\Vdn_En");
+                mDisableEvent = new EventWaitHandle(false, EventResetMode.ManualReset, @"Global\Vdn_Dis");
             }
             catch (Exception)
             {
                 mEnableEvent = null;                                    // no right to make them: always enabled
+                mDisableEvent = null;
             }
         }
 
