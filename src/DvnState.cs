@@ -203,7 +203,7 @@ namespace VdnTray
         public void StartRegistrationProcess(string key, string pin)
         {
             Update(true, () => Feed("dsx_reg_posted"));
-            RegistrationFailed = false;
+            RegistrationFailed = false;                                 // quietly: a new refusal raises it again
             Post("register " + Json("key", key, "pin", pin), reply =>
             {
                 switch (Value(reply, "result"))
@@ -217,7 +217,6 @@ namespace VdnTray
                     default:
                         mRegState.ServerResponseFail(Value(reply, "reason"));
                         RegistrationFailed = true;
-                        Raise("RegistrationFailed");
                         break;
                 }
             });
@@ -424,6 +423,7 @@ namespace VdnTray
                 { "RegistrationNeeded", RegistrationNeeded.ToString() },
                 { "RegistrationInProgress", RegistrationInProgress.ToString() },
                 { "RegistrationResponse", RegistrationResponse },
+                { "RegistrationFailed", RegistrationFailed.ToString() },     // after the two above: the dialog ends on it
                 { "LoginState", LoginNeeded + "|" + PasswordChangeRequired },
                 { "DsxConnected", DsxConnected.ToString() },
                 { "DsxConnecting", DsxConnecting.ToString() },
