@@ -136,18 +136,27 @@ namespace DvnService
         }
 
         /// <summary>
-        /// A request is a command, then optionally a space and its arguments as JSON.
+        /// A request is a command, then optionally a space and its arguments as JSON; one that
+        /// cannot be read or carried out gets an error text.
         /// </summary>
         public string Answer(string request)
         {
             int space = request.IndexOf(' ');
             string command = space < 0 ? request : request.Substring(0, space);
-            Dictionary<string, object> args = space < 0 ? new Dictionary<string, object>()
-                : mJson.Deserialize<Dictionary<string, object>>(request.Substring(space + 1));
             lock (mLog)
             {
                 Log(command);
-                return Answer(command, args);
+                try
+                {
+                    Dictionary<string, object> args = space < 0 ? new Dictionary<string, object>()
+                        : mJson.Deserialize<Dictionary<string, object>>(request.Substring(space + 1));
+                    return Answer(command, args);
+                }
+                catch (Exception e)
+                {                                                       // arguments it cannot read or carry out
+                    Log("error: " + request + ": " + e.Message);
+                    return "error: " + request + ": " + e.Message;
+                }
             }
         }
 
