@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
+using System.IO.Pipes;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using DvnService;
 using Xunit;
@@ -16,6 +19,7 @@ namespace VdnTray.Tests
         private readonly DvnState mDvn = new DvnState();
         private readonly ConcurrentQueue<string> mRaised = new ConcurrentQueue<string>();
         private StandInService mService;
+        private readonly ManualResetEvent mStopServer = new ManualResetEvent(false);
 
         public DvnStateTests()
         {
@@ -28,6 +32,7 @@ namespace VdnTray.Tests
             {
                 mService.Dispose();
             }
+            mStopServer.Set();
             Thread.Sleep(300);                                          // let the pipe close
         }
 
@@ -140,6 +145,62 @@ namespace VdnTray.Tests
             TickUntil(() => mRaised.Contains("NicList") && mRaised.Contains("SummaryUpdate"));
             Assert.NotEmpty(mDvn.NicList);
             Assert.True(mDvn.NicRecv > 0);
+        }
+
+        // a service written here: each request's reply from the table, every connection on its own thread
+        private void ServeEveryConnection(Dictionary<string, string> replies)
+        {
+            while (true)
+            {
+                NamedPipeServerStream pipe = new NamedPipeServerStream("vtc_app_log", PipeDirection.InOut,
+                    NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                IAsyncResult accept = pipe.BeginWaitForConnection(null, null);
+                if (WaitHandle.WaitAny(new WaitHandle[] { accept.AsyncWaitHandle, mStopServer }) == 1)
+                {
+                    pipe.Dispose();
+                    return;
+                }
+                new Thread(() =>
+                {
+                    using (pipe)
+                    {
+                        try
+                        {
+                            pipe.EndWaitForConnection(accept);
+                            List<byte> request = new List<byte>();
+                            for (int b = pipe.ReadByte(); b > 0; b = pipe.ReadByte())
+                            {
+                                request.Add((byte)b);
+                            }
+                            byte[] reply = Encoding.UTF8.GetBytes(replies[Encoding.UTF8.GetString(request.ToArray())]);
+                            pipe.Write(reply, 0, reply.Length);
+                        }
+                        catch (IOException)
+                        {                                               // DvnState gave up on this exchange
+                        }
+                    }
+                }).Start();
+            }
+        }
+
+        [Fact]
+        public void ServicesAndFirewallFromTheAdvancedData()
+        {
+            Dictionary<string, string> replies = new Dictionary<string, string>
+            {
+                { "status", "{\"version\":\"1.0.0\",\"user\":\"user\"}" },
+                { "advanced", "{\"services\":{\"web\":{\"type\":\"http\",\"status\":\"1\",\"ip\":\"10.1.1.2\"},"
+                    + "\"mail\":{\"type\":\"smtp\",\"status\":\"3\",\"ip\":\"10.1.1.3\"}},\"provisioned\":2,\"active\":1,\"fw\":[1,0,1]}" },
+            };
+            new Thread(() => ServeEveryConnection(replies)) { IsBackground = true }.Start();
+
+            mDvn.PullAdvancedData = true;
+            TickUntil(() => mRaised.Contains("ServicesSum") && mRaised.Contains("ServiceUpdate"));
+            Assert.Equal(2, mDvn.ProvisionedServicesCount);
+            Assert.Equal(1, mDvn.ActiveSessionsCount);
+            Assert.Equal(1, mDvn.FwIngress);
+            Assert.Equal(0, mDvn.FwEgress);
+            Assert.Equal(1, mDvn.FwArp);
         }
 
         [Fact]
