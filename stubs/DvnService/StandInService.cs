@@ -139,7 +139,7 @@ namespace DvnService
         /// A request is a command, then optionally a space and its arguments as JSON; one that
         /// cannot be read or carried out gets an error text.
         /// </summary>
-        public string Answer(string request)
+        public virtual string Answer(string request)
         {
             int space = request.IndexOf(' ');
             string command = space < 0 ? request : request.Substring(0, space);
@@ -154,8 +154,9 @@ namespace DvnService
                 }
                 catch (Exception e)
                 {                                                       // arguments it cannot read or carry out
-                    Log("error: " + request + ": " + e.Message);
-                    return "error: " + request + ": " + e.Message;
+                    string error = "error: " + request + ": " + e.Message;
+                    Log(error);
+                    return error;
                 }
             }
         }

@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.IO;
-using System.IO.Pipes;
 using System.Linq;
-using System.Text;
 using System.Threading;
 using DvnService;
 using Xunit;
@@ -19,7 +16,6 @@ namespace VdnTray.Tests
         private readonly DvnState mDvn = new DvnState();
         private readonly ConcurrentQueue<string> mRaised = new ConcurrentQueue<string>();
         private StandInService mService;
-        private readonly ManualResetEvent mStopServer = new ManualResetEvent(false);
 
         public DvnStateTests()
         {
@@ -32,7 +28,6 @@ namespace VdnTray.Tests
             {
                 mService.Dispose();
             }
-            mStopServer.Set();
             Thread.Sleep(300);                                          // let the pipe close
         }
 
@@ -147,39 +142,19 @@ namespace VdnTray.Tests
             Assert.True(mDvn.NicRecv > 0);
         }
 
-        // a service written here: each request's reply from the table, every connection on its own thread
-        private void ServeEveryConnection(Dictionary<string, string> replies)
+        // the stand-in's pipe, with each request's reply from a table written in the test
+        private class TableService : StandInService
         {
-            while (true)
+            private readonly Dictionary<string, string> mReplies;
+
+            public TableService(Dictionary<string, string> replies) : base("1.0.0", "", 2, "user", "Old-pass1")
             {
-                NamedPipeServerStream pipe = new NamedPipeServerStream("vtc_app_log", PipeDirection.InOut,
-                    NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-                IAsyncResult accept = pipe.BeginWaitForConnection(null, null);
-                if (WaitHandle.WaitAny(new WaitHandle[] { accept.AsyncWaitHandle, mStopServer }) == 1)
-                {
-                    pipe.Dispose();
-                    return;
-                }
-                new Thread(() =>
-                {
-                    using (pipe)
-                    {
-                        try
-                        {
-                            pipe.EndWaitForConnection(accept);
-                            List<byte> request = new List<byte>();
-                            for (int b = pipe.ReadByte(); b > 0; b = pipe.ReadByte())
-                            {
-                                request.Add((byte)b);
-                            }
-                            byte[] reply = Encoding.UTF8.GetBytes(replies[Encoding.UTF8.GetString(request.ToArray())]);
-                            pipe.Write(reply, 0, reply.Length);
-                        }
-                        catch (IOException)
-                        {                                               // DvnState gave up on this exchange
-                        }
-                    }
-                }).Start();
+                mReplies = replies;
+            }
+
+            public override string Answer(string request)
+            {
+                return mReplies[request];
             }
         }
 
@@ -192,7 +167,8 @@ namespace VdnTray.Tests
                 { "advanced", "{\"services\":{\"web\":{\"type\":\"http\",\"status\":\"1\",\"ip\":\"10.1.1.2\"},"
                     + "\"mail\":{\"type\":\"smtp\",\"status\":\"3\",\"ip\":\"10.1.1.3\"}},\"provisioned\":2,\"active\":1,\"fw\":[1,0,1]}" },
             };
-            new Thread(() => ServeEveryConnection(replies)) { IsBackground = true }.Start();
+            mService = new TableService(replies);
+            mService.Start();
 
             mDvn.PullAdvancedData = true;
             TickUntil(() => mRaised.Contains("ServicesSum") && mRaised.Contains("ServiceUpdate"));
