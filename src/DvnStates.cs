@@ -156,11 +156,12 @@ namespace VdnTray
         {
             get
             {
-                // REG_REQUIRED and PASSW_CHANGE_SENT count as not connected, so a dsx_connected
-                // arriving in those states moves the machine back to CONNECTED.
+                // REG_REQUIRED counts as not connected, so a dsx_connected arriving in that state
+                // moves the machine back to CONNECTED; a pending command keeps its state.
                 return (mState == DvnServerProcess.SERVER_PROCESS_CONNECTED 
                     || mState == DvnServerProcess.SERVER_PROCESS_REG_SENT
-                    || mState == DvnServerProcess.SERVER_PROCESS_LOGIN_SENT);
+                    || mState == DvnServerProcess.SERVER_PROCESS_LOGIN_SENT
+                    || mState == DvnServerProcess.SERVER_PROCESS_PASSW_CHANGE_SENT);
             }
         }
 
@@ -181,8 +182,8 @@ namespace VdnTray
                     break;
 
                 case "dsx_connected":
-                    // This keeps the REG_SENT and LOGIN_SENT states from being lost when a routine
-                    // connected report arrives.
+                    // This keeps the REG_SENT, LOGIN_SENT and PASSW_CHANGE_SENT states from being
+                    // lost when a routine connected report arrives.
                     if (!IsConnected)
                     {                                       // don't regress if already an active state
                         MoveState(DvnServerProcess.SERVER_PROCESS_CONNECTED);
@@ -394,8 +395,8 @@ namespace VdnTray
 
         private DvnProxyState mState;
         /// <summary>
-        /// This holds the last CONNECTED, CONNECTING or NO_CONNECTION state, which timeouts and
-        /// holdovers return to.
+        /// This holds the last CONNECTED state (NOT_CONFIGURED until there is one), which
+        /// timeouts and holdovers return to.
         /// </summary>
         private DvnProxyState mPrevLoginState;                          // last non-transient state
         private string mUserName = "";
@@ -446,10 +447,8 @@ namespace VdnTray
 
         public void ServerResponseFail(string sResp)
         {
-            // This acts only while the state is already NO_CONNECTION. If the previous state was
-            // NO_CONNECTION, the MoveState call is a no-op and does not restart the holdover
-            // timer.
-            if (mState == DvnProxyState.PROXY_NO_CONNECTION)
+            // Like ServerResponseOk, this acts only while a login is in progress (CONNECTING).
+            if (mState == DvnProxyState.PROXY_CONNECTING)
             {
                 mServerResponse = sResp;
                 if (mPrevLoginState == DvnProxyState.PROXY_CONNECTED ||  mPrevLoginState == DvnProxyState.PROXY_ALARM)
@@ -483,6 +482,7 @@ namespace VdnTray
                     break;
 
                 case "dsx_attempting":
+                    mCommandReplyDelay.Start();                     // a reply is due within 10 s of the attempt
                     MoveState(DvnProxyState.PROXY_CONNECTING);
                     break;
 
@@ -525,8 +525,6 @@ namespace VdnTray
                     else if (mState == DvnProxyState.PROXY_NO_CONNECTION)
                     {
                         // After 30 s in NO_CONNECTION the machine returns to the saved state.
-                        // MoveState sets that saved state itself to NO_CONNECTION when entering
-                        // it, so the return can be a no-op.
                         if (mOkFailedHoldoverDelay.Stop() > 30)
                         {
                             MoveState(mPrevLoginState);
@@ -542,9 +540,7 @@ namespace VdnTray
             {
                 mState = newState;
 
-                if (mState == DvnProxyState.PROXY_CONNECTED 
-                    || mState == DvnProxyState.PROXY_CONNECTING 
-                    || mState == DvnProxyState.PROXY_NO_CONNECTION)
+                if (mState == DvnProxyState.PROXY_CONNECTED)
                 {
                     mPrevLoginState = mState;
                 }
@@ -553,9 +549,7 @@ namespace VdnTray
                     || mState == DvnProxyState.PROXY_ALARM
                     || mState == DvnProxyState.PROXY_NOT_CONFIGURED )
                 {
-                    // The field is written directly rather than through the property, so no
-                    // UserName change notification is raised.
-                    mUserName = "";     // clear user if we aren't clearly connected
+                    UserName = "";      // clear user if we aren't clearly connected
                 }
 
                 mParent.OnPropertyChanged(new PropertyChangedEventArgs("ProxyState"));

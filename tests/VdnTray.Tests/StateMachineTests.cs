@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Reflection;
 using Xunit;
 
 namespace VdnTray.Tests
@@ -19,8 +20,8 @@ namespace VdnTray.Tests
         [Theory]
         [InlineData("dsx_reg_posted", true)]
         [InlineData("dsx_login_posted", true)]
-        [InlineData("dsx_passw_posted", false)]
-        public void DsxConnectedKeepsAPendingRegistrationOrLogin(string posted, bool bStillPending)
+        [InlineData("dsx_passw_posted", true)]
+        public void DsxConnectedKeepsAPendingCommand(string posted, bool bStillPending)
         {
             DvnServerProcess_sm server = new DvnServerProcess_sm(mDvn);
             server.ProcessEvent(posted);
@@ -54,6 +55,28 @@ namespace VdnTray.Tests
 
             Assert.True(login.IsProxyConnected);
             Assert.Equal(new[] { "LoginState" }, mRaised);
+        }
+
+        [Fact]
+        public void ALoginAttemptEndsOnAFailureReplyOrAfterItsTimeout()
+        {
+            DvnProxyState_sm failed = new DvnProxyState_sm(mDvn);
+            failed.ProcessEvent("dsx_login_ok");
+            failed.ProcessEvent("dsx_attempting");
+            failed.ServerResponseFail("wrong password");
+            Assert.True(failed.IsProxyFailed);
+            Assert.Equal("wrong password", failed.ServerResponse);
+
+            DvnProxyState_sm silent = new DvnProxyState_sm(mDvn);
+            silent.ProcessEvent("dsx_login_ok");
+            silent.ProcessEvent("dsx_attempting");
+            silent.ProcessEvent("tick");
+            Assert.True(silent.IsProxyInProgress);                      // within its 10 s
+            ((DelayMonitor)typeof(DvnProxyState_sm).GetField("mCommandReplyDelay", BindingFlags.NonPublic | BindingFlags.Instance)
+                .GetValue(silent)).Override(11);
+            silent.ProcessEvent("tick");
+            Assert.True(silent.IsProxyConnected);
+            Assert.Equal("Timeout", silent.ServerResponse);
         }
 
         [Fact]
