@@ -112,7 +112,7 @@ namespace VdnTray
                             state = ParseState.LOOK_FOR_COMMA_END;
                             terminator = TerminateSymbolFor(c);
                         }
-                        else if ((Char.IsLetterOrDigit(c)))
+                        else if ((Char.IsLetterOrDigit(c)) || c == '-')
                         {
                             val += c;
                             terminator = default(char);
@@ -155,8 +155,8 @@ namespace VdnTray
                         else
                         {
                             // A nested '"' pushes '"' as its own closer, so the next quote pops
-                            // it.
-                            if (BlockStart(c))
+                            // it. Inside a quoted string a bracket or brace is plain text.
+                            if (BlockStart(c) && terminator != '\"' && (extraBlocks.Count == 0 || extraBlocks.Peek() != '\"'))
                             {
                                 extraBlocks.Push(TerminateSymbolFor(c));
                             }
