@@ -45,6 +45,7 @@ namespace VdnTray
         private AutoResetEvent mAutoEvent = new AutoResetEvent(false);  // signals end of a pipe exchange
         private Byte[] mResultBuffer = new Byte[BUFFER_SIZE];           // read buffer for replies
         private String mResponse = "";                                  // accumulated reply
+        private Decoder mDecoder = Encoding.UTF8.GetDecoder();          // keeps a character split between two reads
 
         private static EventWaitHandle mEventDvnEnable = null;          // open event handle for VDN enable action in Daemon
         private static EventWaitHandle mEventDvnDisable = null;         // open event handle for VDN disable action in Daemon
@@ -157,9 +158,9 @@ namespace VdnTray
                 catch (Exception)
                 {
                     // Creation can throw, for example when the event already exists with a
-                    // different security. Opening with Modify covers that case, but if this also
-                    // fails the exception leaves the method.
-                    mSwitchoverTrayEvent = EventWaitHandle.OpenExisting(VDN_SWITCH_EVENT_NAME, EventWaitHandleRights.Modify);
+                    // different security. Opening with Modify (Set, Reset) and Synchronize (WaitOne)
+                    // covers that case, but if this also fails the exception leaves the method.
+                    mSwitchoverTrayEvent = EventWaitHandle.OpenExisting(VDN_SWITCH_EVENT_NAME, EventWaitHandleRights.Modify | EventWaitHandleRights.Synchronize);
                 }
             }
         }
@@ -292,7 +293,6 @@ namespace VdnTray
                 // pipe afterwards makes any pending callback land in its ObjectDisposedException
                 // branch.
                 mAutoEvent.WaitOne(60000);                              // max of 60sec wait/timeout
-                mPipeClient.Dispose();
                 mDebugStr += "(e)";
             }
             catch (System.TimeoutException)
@@ -300,6 +300,10 @@ namespace VdnTray
             }
             catch (IOException)
             {                                                          // PIPE CLOSED EXCEPTION, ETC.
+            }
+            finally
+            {
+                mPipeClient.Dispose();                                  // on every path, a failed one too
             }
         }
 
@@ -342,7 +346,6 @@ namespace VdnTray
                 // This bounds the whole write and read exchange to 5 s. A reply still arriving
                 // after that is cut off by the Dispose.
                 mAutoEvent.WaitOne(5000);                               // STOP at 5sec wait/timeout
-                mPipeClient.Dispose();
                 mDebugStr += "(e)";
             }
             catch (System.TimeoutException)
@@ -352,6 +355,10 @@ namespace VdnTray
             catch (IOException)
             {                                                          // PIPE CLOSED EXCEPTION, ETC.
                 mConsequtiveConnectFailures++;
+            }
+            finally
+            {
+                mPipeClient.Dispose();                                  // on every path, a failed one too
             }
         }
 
@@ -414,9 +421,11 @@ namespace VdnTray
                 // a reply. The reply is not parsed for a terminator.
                 if (nBytes > 0)
                 {
-                    // Each chunk is decoded on its own. A multi-byte UTF-8 character split across
-                    // a 2048-byte read boundary is not reassembled.
-                    String sPartial = Encoding.UTF8.GetString(mResultBuffer, 0, nBytes);
+                    // A multi-byte UTF-8 character split across a 2048-byte read boundary is held
+                    // by the decoder until its last byte arrives.
+                    Char[] chars = new Char[mDecoder.GetCharCount(mResultBuffer, 0, nBytes)];
+                    mDecoder.GetChars(mResultBuffer, 0, nBytes, chars, 0);
+                    String sPartial = new String(chars);
                     mResponse += sPartial;
 
                     //re-pend it to get the rest
