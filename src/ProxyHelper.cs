@@ -3,6 +3,8 @@ using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
 using Microsoft.Win32;
 
 namespace VdnTray
@@ -53,7 +55,8 @@ namespace VdnTray
         }
 
         /// <summary>
-        /// Save Proxy settings to config file
+        /// Save Proxy settings to config file; the file is shared by every user, so the password
+        /// is kept encrypted for the current user only (DPAPI, base64)
         /// </summary>
         public static void SaveAppProxySettings(string SectionName, ProxyData proxydata, string httpstatus, string authStatus)
         {
@@ -66,7 +69,7 @@ namespace VdnTray
                     case "IP": settings.Settings[key].Value = proxydata.mIp; break;
                     case "AuthicationRequired": settings.Settings[key].Value = authStatus; break;
                     case "UserId": settings.Settings[key].Value = proxydata.mUser; break;
-                    case "Password": settings.Settings[key].Value = proxydata.mPassword; break;
+                    case "Password": settings.Settings[key].Value = Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(proxydata.mPassword), null, DataProtectionScope.CurrentUser)); break;
                 }
             }
             

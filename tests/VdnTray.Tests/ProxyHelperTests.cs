@@ -1,6 +1,8 @@
 using System;
 using System.Configuration;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 using Xunit;
 
 namespace VdnTray.Tests
@@ -32,7 +34,8 @@ namespace VdnTray.Tests
                 Assert.Equal("localhost:3128", https["IP"].Value);
                 Assert.Equal("true", https["AuthicationRequired"].Value);
                 Assert.Equal("bob", https["UserId"].Value);
-                Assert.Equal("secret", https["Password"].Value);
+                Assert.DoesNotContain("secret", https["Password"].Value);          // the file is shared by every user
+                Assert.Equal("secret", Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(https["Password"].Value), null, DataProtectionScope.CurrentUser)));
                 Assert.Equal("alice", http["UserId"].Value);
                 Assert.Equal("false", http["ProxyRequired"].Value);
             }
