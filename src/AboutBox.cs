@@ -12,15 +12,19 @@ namespace VdnTray
         {
             InitializeComponent();
             
-            // hook up for version update
+            // hook up for version update while shown: a tab or a dialog unloads it
             this.Loaded += new RoutedEventHandler(AboutBox_Loaded);
             DvnState dvn = (DvnState)Application.Current.FindResource("DvnStateData");
-            dvn.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(dvn_PropertyChanged);
+            this.Unloaded += (sender, e) => dvn.PropertyChanged -= dvn_PropertyChanged;
             this.mDvnVersion.Content = dvn.SwVersion;
         }
 
         private void AboutBox_Loaded(object sender, RoutedEventArgs e)
         {
+            DvnState dvn = (DvnState)Application.Current.FindResource("DvnStateData");
+            dvn.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(dvn_PropertyChanged);
+            this.mDvnVersion.Content = dvn.SwVersion;
+
             // load images for the top banner
             try
             {

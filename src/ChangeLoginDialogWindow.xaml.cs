@@ -43,6 +43,7 @@ namespace VdnTray
 
             ph = new PropertyChangedEventHandler(dvn_PropertyChanged);
             dvn.PropertyChanged += ph;
+            Closed += (sender, e) => dvn.PropertyChanged -= ph;
 
             mUser.Content = dvn.UserName;
         }
@@ -99,10 +100,19 @@ namespace VdnTray
         // callback for status update
         private void checkChangeStatus(VtcComms sender, string sMsg)
         {
+            if (!IsVisible)
+            {                                           // closed: ask no more
+                return;
+            }
             if (sMsg.ToLower().Contains("password change failed"))
             {
                 mResult.Text = "Password change failed.";
-                CheckStatus();
+                // asked again a few times, as OK is: the first reply may be the last attempt's
+                StatusCodeCount++;
+                if (StatusCodeCount <= 3)
+                {
+                    CheckStatus();
+                }
             }
             else if (sMsg.ToLower().Contains("password changed ok"))
             {
@@ -135,6 +145,7 @@ namespace VdnTray
         private void btnDialogOk_Click(object sender, RoutedEventArgs e)
         {
             mResult.Text = string.Empty;
+            StatusCodeCount = 0;
 
             DvnState dvn = (DvnState)Application.Current.FindResource("DvnStateData");
             dvn.StartPasswordProcess(mUser.Content.ToString(), mOldPassword.Password, mNewPassword1.Password);
@@ -159,6 +170,7 @@ namespace VdnTray
                 if (mNewPassword2.Password != mNewPassword1.Password)
                 {
                     mPw2Label.Foreground = new SolidColorBrush(Colors.Red);
+                    ready = false;
                 }
                 else
                 {

@@ -27,6 +27,7 @@ namespace VdnTray
             this.InitializeComponent();
             DvnState dvn = (DvnState)Application.Current.FindResource("DvnStateData");
             dvn.PropertyChanged += this.dvn_PropertyChanged;
+            this.Unloaded += (sender, e) => dvn.PropertyChanged -= this.dvn_PropertyChanged;      // its dialog closed
             // The log request starts as soon as the panel is constructed, with no button press
             // needed.
             DiagnosticButton();

@@ -426,9 +426,12 @@ namespace VdnTray
                 }
                 else if (vs.IsLoginWarning)
                 {
-                    // A login warning keeps the Protected icon and still starts the warning
-                    // sequencer.
-                    newState = "Protected.ico";
+                    // A login warning keeps the Protected icon, unless a check above failed, and
+                    // still starts the warning sequencer.
+                    if (newState.Length == 0)
+                    {
+                        newState = "Protected.ico";
+                    }
                     MakeNoticationActive(mWarningSeq);
                 }
                 else if (!vs.IsOnline)
@@ -510,6 +513,11 @@ namespace VdnTray
             {
                 PutBaloonMessage(mAlarmsSeq.GetDisplayInfo());
                 mAlarmsSeq.DoneDisplay();
+            }
+            if (mUnavailableSeq.Ready)
+            {
+                PutBaloonMessage(mUnavailableSeq.GetDisplayInfo());
+                mUnavailableSeq.DoneDisplay();
             }
             if (mWarningSeq.Ready)
             {

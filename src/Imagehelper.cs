@@ -26,7 +26,7 @@ namespace VdnTray
             }
             catch
             {
-
+                bitmap = null;                  // not initialised: the caller's slot stays empty
             }
             return bitmap;
         }

@@ -19,7 +19,7 @@ namespace VdnTray
             dvn.PropertyChanged += this.dvn_PropertyChanged;
 
             this.mEnabledCb.IsChecked = dvn.IsEnabled;
-            this.txtOnlineMessage.Text = (bool)this.mEnabledCb.IsChecked ? "This computer is protected" : "This computer is not protected";
+            this.txtOnlineMessage.Text = dvn.DsxConnected && dvn.IsEnabled && dvn.NumCallps != 0 && (dvn.LoginNeeded && dvn.UserName != "[none]" || !dvn.LoginNeeded) ? "This computer is protected" : "This computer is not protected";
             // Protected means connected, enabled, NumCallps non-zero, and, when a login is needed,
             // a user other than "[none]". The same test appears in DvnEnabledOn and
             // dvn_PropertyChanged and must be kept identical.

@@ -101,7 +101,7 @@ namespace VdnTray
 
         public void SetInActive(string s)
         {
-            mActiveString = s;
+            mInactiveString = s;
             Active = false;
         }
 

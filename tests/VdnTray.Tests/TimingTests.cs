@@ -26,8 +26,8 @@ namespace VdnTray.Tests
             Assert.False(seq.Ready);                                    // the delay starts again
 
             Thread.Sleep(2100);
-            seq.Active = false;                                         // a change after the low rate is filtered
-            Assert.Equal("DVN available", seq.GetDisplayInfo());
+            seq.SetInActive("DVN back");                                // a change after the low rate is filtered
+            Assert.Equal("DVN back", seq.GetDisplayInfo());
             seq.DoneDisplay();
             Assert.False(seq.Ready);                                    // inactive and shown: nothing more
         }
