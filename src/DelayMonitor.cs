@@ -31,7 +31,7 @@ namespace VdnTray
         {
             // Integer division truncates toward zero. For example, 25,000,000 ticks is 2.5 s and
             // gives 2.
-            return (mStop.Ticks - mStart.Ticks) / 10000000L;         // ticks are 100 nanosecond units, so divide by 1e7L to get seconds
+            return (mStop.Ticks - mStart.Ticks) / TimeSpan.TicksPerSecond;
         }
 
         public void Override(int delay)
