@@ -63,7 +63,7 @@ namespace VdnTray
             // Set whenever a handle is opened on this call. It forces the requested state to be
             // written even when it matches the cache, so the tray's wish overrides whatever state
             // the event creator initialised.
-            bool bIgnored = false;
+            bool bJustOpened = false;
 
             // get and open handles to the event
             try
@@ -73,17 +73,17 @@ namespace VdnTray
                     // Only Modify rights are requested, which is enough for Set and Reset. That
                     // lets a non-creator process drive the events without needing to create them.
                     mEventDvnEnable = EventWaitHandle.OpenExisting(VDN_ENABLE_EVENT_NAME, System.Security.AccessControl.EventWaitHandleRights.Modify);  //added modify to be able to reset event
-                    bIgnored = true;
+                    bJustOpened = true;
                 }
 
                 if (mEventDvnDisable == null)
                 {
                     mEventDvnDisable = EventWaitHandle.OpenExisting(VDN_DISABLE_EVENT_NAME, System.Security.AccessControl.EventWaitHandleRights.Modify);    // added modify to be able to reset event
-                    bIgnored = true;
+                    bJustOpened = true;
                 }
 
                 // if we just (re)opened the events, default to enabled
-                if (bIgnored && mEventDvnEnable != null && mEventDvnDisable != null)
+                if (bJustOpened && mEventDvnEnable != null && mEventDvnDisable != null)
                 {
                     // Disable is reset before enable is set, so the two events are never both
                     // signalled at once. The same order is used in the update branch below.
@@ -104,7 +104,7 @@ namespace VdnTray
             if (mEventDvnEnable != null && mEventDvnDisable != null)
             {
                 // if new Dvn state is desired, update it and push to Dvn
-                if (mCachedDvnEnabled != bEnable || bIgnored)               // if newly created, force setting to override creator initialization
+                if (mCachedDvnEnabled != bEnable || bJustOpened)            // if newly created, force setting to override creator initialization
                 {
                     // The cache is updated only once both handles are open. A failed open
                     // therefore leaves the cache untouched, so the request is repeated in full
@@ -250,18 +250,18 @@ namespace VdnTray
         /// </summary>
         public void BeginJsonGetResponseLongerWait()
         {
-            var worker1 = new BackgroundWorker();                       // background because it might 'hang' a while
-            worker1.DoWork += DoGetJsonResponseLongTimeout;             // don't need return code; just await reply
-            worker1.RunWorkerCompleted += RunWorkerCompleted;           // run on separate thread, callback on main thread
-            worker1.RunWorkerAsync();
+            var worker = new BackgroundWorker();                        // background because it might 'hang' a while
+            worker.DoWork += DoGetJsonResponseLongTimeout;              // don't need return code; just await reply
+            worker.RunWorkerCompleted += RunWorkerCompleted;            // run on separate thread, callback on main thread
+            worker.RunWorkerAsync();
         }
 
         public void BeginJsonGetResponse()
         {
-            var worker1 = new BackgroundWorker();                       // background because it might 'hang' a while
-            worker1.DoWork += DoGetJsonResponse;                        // don't need return code; just await reply
-            worker1.RunWorkerCompleted += RunWorkerCompleted;           // run on separate thread, callback on main thread
-            worker1.RunWorkerAsync();
+            var worker = new BackgroundWorker();                        // background because it might 'hang' a while
+            worker.DoWork += DoGetJsonResponse;                         // don't need return code; just await reply
+            worker.RunWorkerCompleted += RunWorkerCompleted;            // run on separate thread, callback on main thread
+            worker.RunWorkerAsync();
         }
 
         private void RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
@@ -365,7 +365,6 @@ namespace VdnTray
         private void DoneClientWrite(IAsyncResult r)
         {
             mDebugStr += "(W)";
-            Byte[] rb = Encoding.UTF8.GetBytes(mRequest);
 
             try
             {
