@@ -42,14 +42,14 @@ namespace VdnTray
                 File.Delete("C:/ProgramData/DVN/VdnTray.exe.config");
                 File.Copy("C:/ProgramData/DVN/VdnTray.exe.config.Org", "C:/ProgramData/DVN/VdnTray.exe.config");
 
-                FileInfo fileInfo = new FileInfo("C:/ProgramData/DVN/vdnTray.exe.config");
-                FileInfo fileInfo2 = new FileInfo("C:/ProgramData/DVN/VdnTray.exe.config.Org");
+                FileInfo configInfo = new FileInfo("C:/ProgramData/DVN/vdnTray.exe.config");
+                FileInfo orgInfo = new FileInfo("C:/ProgramData/DVN/VdnTray.exe.config.Org");
                 // The restored config gets the ".Org" file's access rules, with inheritance turned
                 // off and inherited rules kept as explicit ones, so the ACL does not change with
                 // the folder.
-                FileSecurity fSecurity = fileInfo2.GetAccessControl();
+                FileSecurity fSecurity = orgInfo.GetAccessControl();
                 fSecurity.SetAccessRuleProtection(true, true);
-                fileInfo.SetAccessControl(fSecurity);
+                configInfo.SetAccessControl(fSecurity);
                              
                 // Deleting only after the copy and the ACL succeed means a failure in between
                 // leaves the ".Org" file in place for another attempt.
@@ -127,13 +127,11 @@ namespace VdnTray
                         pnlCustomProxyMessage.Visibility = Visibility.Visible;                       
                         mTab.Opacity = 0.3;
                         mTab.IsEnabled = false;
-               
-                        BalloonIcon bi = BalloonIcon.Warning;
-                   
+
                         // The balloon is raised on a new TaskbarIcon, not on MyNotifyIcon, so it
                         // does not depend on the tray icon being visible.
                         TaskbarIcon tb = new TaskbarIcon();
-                        tb.ShowBalloonTip("DVN proxy Info", "Check your Proxy configurations", bi);
+                        tb.ShowBalloonTip("DVN proxy Info", "Check your Proxy configurations", BalloonIcon.Warning);
                         
                     }
                 }
@@ -197,16 +195,16 @@ namespace VdnTray
             vs.PullAdvancedData = true;
         }
         /// <summary>
-        /// The graph timer calls DvnState.Tick once a second for the whole life of the window.
+        /// The tick timer calls DvnState.Tick once a second for the whole life of the window.
         /// </summary>
         protected override void OnInitialized(EventArgs e)
         {
             base.OnInitialized(e);
 
-            graphTimer.Tick += new EventHandler(GraphTimer_Tick);
-            graphTimer.Interval = TimeSpan.FromSeconds(1);
+            tickTimer.Tick += new EventHandler(TickTimer_Tick);
+            tickTimer.Interval = TimeSpan.FromSeconds(1);
 
-            graphTimer.Start();
+            tickTimer.Start();
 
             DvnState vs = (DvnState)Application.Current.FindResource("DvnStateData");
 
@@ -471,7 +469,6 @@ namespace VdnTray
             if (mVisualState != newState)
             {
                 mVisualState = newState;
-                string exePath = Path.GetFullPath(".");
                 Uri uriSource = new Uri(@"pack://application:,,,/img/" + mVisualState);
                 MyNotifyIcon.IconSource = new BitmapImage(uriSource);
                 mBallonShowCount = 30;
@@ -540,11 +537,10 @@ namespace VdnTray
             // the message is used up and not queued.
             if (vs.SurpressAlarms) return;
 
-            BalloonIcon bi = BalloonIcon.Info;
-            MyNotifyIcon.ShowBalloonTip("DVN", s, bi);
+            MyNotifyIcon.ShowBalloonTip("DVN", s, BalloonIcon.Info);
         }
 
-        void GraphTimer_Tick(object sender, EventArgs e)
+        void TickTimer_Tick(object sender, EventArgs e)
         {
             if (Application.Current.FindResource("DvnStateData") == null)
             {
@@ -614,7 +610,7 @@ namespace VdnTray
         private PopupSequencer mWarningSeq = new PopupSequencer(120, 600, 30, "Login expiring soon", "");
 
         private DvnState _viewModelStates = new DvnState();
-        private DispatcherTimer graphTimer = new DispatcherTimer();
+        private DispatcherTimer tickTimer = new DispatcherTimer();
 
         private DispatcherTimer DSXStatusTimer = new DispatcherTimer();
         private bool showedProxyMessage = false;
