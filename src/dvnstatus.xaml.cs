@@ -46,23 +46,19 @@ namespace VdnTray
         {
             if (value >= 1000000000000)
             {
-                double out_ = value / 1000000000000.0;
-                return out_.ToString("0.#") + " T";
+                return (value / 1000000000000.0).ToString("0.#") + " T";
             }
             if (value >= 1000000000)
             {
-                double out_ = value / 1000000000.0;
-                return out_.ToString("0.#") + " B";
+                return (value / 1000000000.0).ToString("0.#") + " B";
             }
             else if (value >= 1000000)
             {
-                double out_ = value / 1000000.0;
-                return out_.ToString("0.#") + " M";
+                return (value / 1000000.0).ToString("0.#") + " M";
             }
             else if (value >= 1000)
             {
-                double out_ = value / 1000.0;
-                return out_.ToString("0.#") + " K";
+                return (value / 1000.0).ToString("0.#") + " K";
             }
             else
             {
@@ -87,28 +83,25 @@ namespace VdnTray
 
                     ledARP.ColorOn = (vs.FwArp == 1) ? Colors.Green : Colors.Gray;
                     ledFirewall.ColorOn = ((vs.FwEgress == 1) || (vs.FwIngress == 1)) ? Colors.Green : Colors.Gray;
-
-                    uint Uptime=vs.Uptime;
                     break;
 
                 case "ServiceUpdate":
                 case "NicList":
                     mNicItems.Clear();
-                    int icontype = -1;
-                    int keeptype = -1;
+                    int connectedIndex = -1;
+                    int enabledIndex = -1;
                     int i = 0; //localcount recieved
                     foreach (KeyValuePair<string, string> localNic in vs.NicList)
                     {
-                        string val = localNic.Value.ToLower();
                         mNicItems.Add(new CbNicsItem(localNic.Key, localNic.Value));
                         // set item will pick the highest preference choice
-                        if ((localNic.Value == "connected") && (icontype < 0))
+                        if ((localNic.Value == "connected") && (connectedIndex < 0))
                         {
-                            icontype = i;
+                            connectedIndex = i;
                         }
-                        else if ((localNic.Value == "enabled") && (keeptype < 0))
+                        else if ((localNic.Value == "enabled") && (enabledIndex < 0))
                         {
-                            keeptype = i;
+                            enabledIndex = i;
                         }
                            
                         i++;
@@ -120,15 +113,15 @@ namespace VdnTray
                         mInterfaces.SelectedIndex  = 0;
                         break;
                     }
-                    if(icontype>=0)
+                    if(connectedIndex>=0)
                     {
-                        mInterfaces.SelectedIndex = icontype;
+                        mInterfaces.SelectedIndex = connectedIndex;
                         break;
                     }
                    
-                    if(keeptype>=0)
+                    if(enabledIndex>=0)
                      {
-                        mInterfaces.SelectedIndex=keeptype;
+                        mInterfaces.SelectedIndex=enabledIndex;
                         break;
                      }
                     mInterfaces.SelectedIndex = 0;
