@@ -35,7 +35,6 @@ namespace VdnTray
 
         private void dvn_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            DvnState dvn = (DvnState)Application.Current.FindResource("DvnStateData");
         }
 
         private void DiagnosticButton()
@@ -108,7 +107,7 @@ namespace VdnTray
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(ProxyHelper.configFile.AppSettings.Settings["PrivacyStatementUrl"].Value));
                 e.Handled = true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }

@@ -35,7 +35,7 @@ namespace VdnTray
                 }
                 lnksupport.NavigateUri = new Uri(ProxyHelper.configFile.AppSettings.Settings["SupportUrl"].Value);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
@@ -67,8 +67,6 @@ namespace VdnTray
 
         private void ClipboardButton_Click(object sender, RoutedEventArgs e)
         {
-            DvnState dvn = (DvnState)Application.Current.FindResource("DvnStateData");
-
             Clipboard.SetText(this.mStatus.Text);
         }
 
@@ -81,9 +79,9 @@ namespace VdnTray
             if (this.mbWindowOpen)
                 return;
 
-            VdnDiagDlg SDCDiag = new VdnDiagDlg();
+            VdnDiagDlg diagDlg = new VdnDiagDlg();
             this.mbWindowOpen = true;
-            SDCDiag.ShowDialog();
+            diagDlg.ShowDialog();
             this.mbWindowOpen = false;
         }
 
@@ -137,7 +135,6 @@ namespace VdnTray
             if (sMsg.Length > 0)
             {
                 this.mStatus.Text = sMsg;
-                DvnState dvn = (DvnState)Application.Current.FindResource("DvnStateData");
             }
             else
             {
