@@ -75,7 +75,7 @@ namespace VdnTray
             // open. A click in that time focuses the existing dialog rather than opening a second
             // one.
             this.mbWindowOpen = true;
-            (aboutDlg as Window).ShowDialog();
+            aboutDlg.ShowDialog();
             this.mbWindowOpen = false;
         }
 

@@ -16,8 +16,7 @@ namespace VdnTray
 
         void VdnAboutDlg_Loaded(object sender, RoutedEventArgs e) {
             try {
-                Application app = Application.Current;
-                Window mainWin = app.MainWindow;
+                Window mainWin = Application.Current.MainWindow;
                 // Centres over the main window using its Width and Height. Any failure, such as a
                 // missing main window, is swallowed and the default position is kept.
                 this.Left = mainWin.Left + (mainWin.Width - this.ActualWidth) / 2;

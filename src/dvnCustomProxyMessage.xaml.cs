@@ -31,8 +31,8 @@ namespace VdnTray
             ProxyData httpsData = new ProxyData("", "", "");
             // The state is fetched by resource key each click; FindResource throws if
             // "DvnStateData" is missing, and the cast requires it to be a DvnState.
-            DvnState DataContext = ((DvnState)Application.Current.FindResource("DvnStateData"));
-            DataContext.SetProxyInfo(httpData, httpsData);
+            DvnState dvn = (DvnState)Application.Current.FindResource("DvnStateData");
+            dvn.SetProxyInfo(httpData, httpsData);
             ProxyHelper.forceDisable = true;
             resetControls();
         }
