@@ -22,7 +22,7 @@ namespace VdnTray
     public partial class ChangeLoginDialogWindow : Window
     {
         int StatusCodeCount = 0;
-        PropertyChangedEventHandler ph;
+        PropertyChangedEventHandler mPropertyChangedHandler;
 
         // Password flags
         private const int PW_LENGTH = 0x01;
@@ -32,8 +32,8 @@ namespace VdnTray
         private const int PW_0 = 0x10;
         private const int PW_SP = 0x20;
 
-        Brush bR = new SolidColorBrush(Colors.Red);
-        Brush bB = new SolidColorBrush(Colors.Black);
+        Brush mBrushRed = new SolidColorBrush(Colors.Red);
+        Brush mBrushBlack = new SolidColorBrush(Colors.Black);
         
         public ChangeLoginDialogWindow()
         {
@@ -41,9 +41,9 @@ namespace VdnTray
 
             DvnState dvn = (DvnState)Application.Current.FindResource("DvnStateData");
 
-            ph = new PropertyChangedEventHandler(dvn_PropertyChanged);
-            dvn.PropertyChanged += ph;
-            Closed += (sender, e) => dvn.PropertyChanged -= ph;
+            mPropertyChangedHandler = new PropertyChangedEventHandler(dvn_PropertyChanged);
+            dvn.PropertyChanged += mPropertyChangedHandler;
+            Closed += (sender, e) => dvn.PropertyChanged -= mPropertyChangedHandler;
 
             mUser.Content = dvn.UserName;
         }
@@ -188,12 +188,12 @@ namespace VdnTray
             if (res != 0x00) ready = false;
 
             // light the indicators
-            if ((res & PW_LENGTH) != 0) m8.Foreground = bR; else m8.Foreground = bB;
-            if ((res & PW_0) != 0) m0.Foreground = bR; else m0.Foreground = bB;
-            if ((res & PW_LO) != 0) mLo.Foreground = bR; else mLo.Foreground = bB;
-            if ((res & PW_SP) != 0) mSp.Foreground = bR; else mSp.Foreground = bB;
-            if ((res & PW_UN) != 0) mUn.Foreground = bR; else mUn.Foreground = bB;
-            if ((res & PW_UP) != 0) mUp.Foreground = bR; else mUp.Foreground = bB;
+            if ((res & PW_LENGTH) != 0) m8.Foreground = mBrushRed; else m8.Foreground = mBrushBlack;
+            if ((res & PW_0) != 0) m0.Foreground = mBrushRed; else m0.Foreground = mBrushBlack;
+            if ((res & PW_LO) != 0) mLo.Foreground = mBrushRed; else mLo.Foreground = mBrushBlack;
+            if ((res & PW_SP) != 0) mSp.Foreground = mBrushRed; else mSp.Foreground = mBrushBlack;
+            if ((res & PW_UN) != 0) mUn.Foreground = mBrushRed; else mUn.Foreground = mBrushBlack;
+            if ((res & PW_UP) != 0) mUp.Foreground = mBrushRed; else mUp.Foreground = mBrushBlack;
 
             // enable/disable ok button
             btnDialogOk.IsEnabled = ready;
