@@ -26,11 +26,11 @@ namespace VdnTray
         public static bool getProxyRequired(string SectionName)
         {
             var settings = configFile.GetSection(SectionName) as AppSettingsSection;
-            var ConfiSections = settings.Settings;
+            var sectionSettings = settings.Settings;
             var dataProxyVal =
-             (from configElement in ConfiSections.AllKeys
-              where configElement == "ProxyRequired"
-              select ConfiSections[configElement].Value).ToList();
+             (from key in sectionSettings.AllKeys
+              where key == "ProxyRequired"
+              select sectionSettings[key].Value).ToList();
 
             if (dataProxyVal.FirstOrDefault() == null)
                 return false;

@@ -182,25 +182,23 @@ namespace VdnTray
         /// </summary>
         public static List<int> ConvertToIntArray(String s)
         {
-            List<int> ar = new List<int>();
-            
-            String valStr = "\\s?,\\s?";
+            List<int> values = new List<int>();
 
-            String[] ints = Regex.Split(s, valStr);
+            String[] parts = Regex.Split(s, "\\s?,\\s?");
 
-            foreach (String val in ints)
+            foreach (String val in parts)
             {
                 try
                 {
-                    ar.Add(Int32.Parse(val.Trim()));
+                    values.Add(Int32.Parse(val.Trim()));
                 }
                 catch (FormatException)
                 {
-                    ar.Add(0);
+                    values.Add(0);
                 }
             }
 
-            return ar;
+            return values;
         }
     }
 }
