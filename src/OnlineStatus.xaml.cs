@@ -31,10 +31,10 @@ namespace VdnTray
         /// <summary>
         /// Exactly one of the fail and ok icons is visible at a time.
         /// </summary>
-        private void SetVisibility(bool isenabled)
+        private void SetVisibility(bool isProtected)
         {
-            this.mFailIcon.Visibility = isenabled ? Visibility.Hidden : Visibility.Visible;
-            this.mOkIcon.Visibility = !isenabled ? Visibility.Hidden : Visibility.Visible;
+            this.mFailIcon.Visibility = isProtected ? Visibility.Hidden : Visibility.Visible;
+            this.mOkIcon.Visibility = !isProtected ? Visibility.Hidden : Visibility.Visible;
         }
 
         private void DvnEnabledOff(object sender, System.EventArgs e)
